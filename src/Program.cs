@@ -187,7 +187,7 @@ namespace HtPasswd
                 }
             }
 
-            return true;
+            return false;
         }
 
         private string ReadPassword() {
