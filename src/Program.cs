@@ -196,6 +196,11 @@ namespace HtPasswd
                 ConsoleKeyInfo i = Console.ReadKey(true);
                 if (i.Key == ConsoleKey.Enter) {
                     break;
+                } else if (i.Key == ConsoleKey.Backspace) {
+                    if (pwd.Length > 0) {
+                        pwd = pwd.Substring(0, pwd.Length - 1);
+                        Console.Write("\b \b");
+                    }
                 } else {
                     Console.Write('*');
                     pwd += i.KeyChar;
