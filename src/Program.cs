@@ -193,17 +193,17 @@ namespace HtPasswd
         private string ReadPassword() {
             string pwd = "";
             while (true) {
-                ConsoleKeyInfo i = Console.ReadKey(true);
-                if (i.Key == ConsoleKey.Enter) {
+                ConsoleKeyInfo key = Console.ReadKey(true);
+                if (key.Key == ConsoleKey.Enter) {
                     break;
-                } else if (i.Key == ConsoleKey.Backspace) {
+                } else if (key.Key == ConsoleKey.Backspace) {
                     if (pwd.Length > 0) {
                         pwd = pwd.Substring(0, pwd.Length - 1);
                         Console.Write("\b \b");
                     }
                 } else {
                     Console.Write('*');
-                    pwd += i.KeyChar;
+                    pwd += key.KeyChar;
                 }
             } 
             return pwd;
